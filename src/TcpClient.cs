@@ -1,0 +1,153 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.IO;
+using Utility;
+
+namespace NetWork
+{
+    public  class TcpClient
+    {
+        private static TcpClient instance;
+        /// <summary>
+        /// Same unlocked lazy singleton as the server; it targets port 1234, not the server's
+        /// 12345.
+        /// </summary>
+        public static TcpClient getInstance()
+        {
+            if (instance == null)
+            {
+                // Connects to an address of this host, so the server must run on the same machine.
+                instance = new TcpClient(GetIP(), 1234);
+            }
+            return instance;
+        }
+
+        private static string GetIP()
+        {
+            IPHostEntry ipHost = new IPHostEntry();
+            ipHost = Dns.GetHostEntry(Dns.GetHostName());
+            if (ipHost.AddressList.Length == 1)
+            {
+                return ipHost.AddressList[0].ToString();
+            }
+            else
+            {
+                return ipHost.AddressList[1].ToString();
+            }
+
+        }
+
+        private Log log = null;
+
+        private Socket socketClient = null;       //创建socket对象 一个面向ip 流传输的方式  Tcp 的协议形式
+
+        #region Function
+
+        public TcpClient()
+        {
+            this.log = new Log();
+        }
+
+        /// <summary>
+        /// Binds locally to the same address and port it then connects to; any failure is only
+        /// logged, leaving an unconnected socket.
+        /// </summary>
+        public TcpClient(string address, int port)
+            : this()
+        {
+            try
+            {
+                this.initSocket(address, port);
+
+                IPAddress ip = IPAddress.Parse(address);
+                socketClient.Connect(ip, port); 
+            }
+ 
+            catch (Exception e)
+            {
+                this.log.Error("连接服务器失败！" + e.ToString());
+            }
+        }
+
+        public void stopSocket()
+        {
+            try
+            {
+                if (this.socketClient != null)
+                {
+                    this.socketClient.Close();
+                }
+            }
+            catch (Exception e)
+            {
+                this.log.Info("结束socket出现异常" + e.ToString());
+            }
+        }
+        #endregion
+
+        private void initSocket(string address, int port)
+        {
+            this.socketClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            // ReuseAddress is set so the explicit Bind below can succeed while the port is still
+            // held.
+            this.socketClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            IPAddress ip = IPAddress.Parse(address);
+            IPEndPoint endPoint = new IPEndPoint(ip, port);
+            this.socketClient.Bind(endPoint);
+        }
+
+        /// <summary>
+        /// Reads one header per call; nothing shown calls this method or loops on it.
+        /// </summary>
+        private void ReceiveMessge()
+        {
+            try
+            {
+                byte[] packBuffer = new byte[PackageHeader.PACKAGE_LEN];
+                // A partial Receive is treated as a bad header rather than read again.
+                if (socketClient.Receive(packBuffer) != PackageHeader.PACKAGE_LEN)
+                {
+                    this.log.Error("接收包头有误");
+                    throw new ApplicationException("接收包头有误");
+                }
+                PackageHeader header = new PackageHeader(packBuffer);
+                //根据头文件的内容判断 适配处理的包型
+
+                ITcpProtocol protocol = CClientProtocolFactory.selectProtocol(this.socketClient, header);
+                if (protocol != null)
+                {
+                    protocol.Run(packBuffer);
+                }
+                else
+                {
+                    log.Info("无通信协议");
+                }
+            }
+            catch (System.Exception exception)
+            {
+                this.log.Error("通信出错！" + exception.Message);
+            }
+        }
+
+        private void SendMessge(byte[] buffer)
+        {
+            try
+            {
+                // For a blocking socket, Send normally returns only after all bytes are queued; a
+                // shorter count is logged and raised, then caught below.
+                if (socketClient.Send(buffer) != buffer.Length)
+                {
+                    this.log.Error("发送数据包出错");
+                    throw new ApplicationException("发送数据包出错");
+                }
+            }
+            catch (System.Exception exception)
+            {
+                this.log.Error("通信出错！" + exception.Message);
+            }
+        }
+
+    }
+
+}
