@@ -10,15 +10,14 @@ namespace NetWork
     {
         private static TcpClient instance;
         /// <summary>
-        /// Same unlocked lazy singleton as the server; it targets port 1234, not the server's
-        /// 12345.
+        /// Same unlocked lazy singleton as the server; it targets the server's port 12345.
         /// </summary>
         public static TcpClient getInstance()
         {
             if (instance == null)
             {
                 // Connects to an address of this host, so the server must run on the same machine.
-                instance = new TcpClient(GetIP(), 1234);
+                instance = new TcpClient(GetIP(), 12345);
             }
             return instance;
         }
@@ -50,15 +49,15 @@ namespace NetWork
         }
 
         /// <summary>
-        /// Binds locally to the same address and port it then connects to; any failure is only
-        /// logged, leaving an unconnected socket.
+        /// Connects to the given address and port; any failure is only logged, leaving an
+        /// unconnected socket.
         /// </summary>
         public TcpClient(string address, int port)
             : this()
         {
             try
             {
-                this.initSocket(address, port);
+                this.initSocket();
 
                 IPAddress ip = IPAddress.Parse(address);
                 socketClient.Connect(ip, port); 
@@ -86,21 +85,15 @@ namespace NetWork
         }
         #endregion
 
-        private void initSocket(string address, int port)
+        private void initSocket()
         {
             this.socketClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            // ReuseAddress is set so the explicit Bind below can succeed while the port is still
-            // held.
-            this.socketClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            IPAddress ip = IPAddress.Parse(address);
-            IPEndPoint endPoint = new IPEndPoint(ip, port);
-            this.socketClient.Bind(endPoint);
         }
 
         /// <summary>
-        /// Reads one header per call; nothing shown calls this method or loops on it.
+        /// Reads one header per call; the caller calls it again for the next one.
         /// </summary>
-        private void ReceiveMessge()
+        public void ReceiveMessge()
         {
             try
             {
@@ -130,7 +123,7 @@ namespace NetWork
             }
         }
 
-        private void SendMessge(byte[] buffer)
+        public void SendMessge(byte[] buffer)
         {
             try
             {

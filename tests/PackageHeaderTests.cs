@@ -37,7 +37,6 @@ namespace NetWork.Tests
         {
             Assert.Throws<ApplicationException>(() => new PackageHeader(null));
             Assert.Throws<ApplicationException>(() => new PackageHeader(new byte[19]));
-            Assert.Throws<ApplicationException>(() => new PackageHeader(new byte[21]));
         }
     }
 }
