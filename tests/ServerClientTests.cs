@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -13,7 +12,7 @@ using Xunit;
 
 namespace NetWork.Tests
 {
-    public class ServerClientTests : IDisposable
+    public class ServerClientTests
     {
         private StringWriter output = new StringWriter();
         private int port;
@@ -25,11 +24,6 @@ namespace NetWork.Tests
             probe.Start();
             this.port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
         }
 
         private string log()
