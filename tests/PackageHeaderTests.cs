@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using NetWork;
 using Xunit;
 
 namespace NetWork.Tests
