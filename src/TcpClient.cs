@@ -26,6 +26,8 @@ namespace NetWork
         {
             IPHostEntry ipHost = new IPHostEntry();
             ipHost = Dns.GetHostEntry(Dns.GetHostName());
+            // Only IPv4 addresses, which the IPv4 socket can reach, as in the server.
+            ipHost.AddressList = Array.FindAll(ipHost.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
             if (ipHost.AddressList.Length == 1)
             {
                 return ipHost.AddressList[0].ToString();
@@ -98,8 +100,15 @@ namespace NetWork
             try
             {
                 byte[] packBuffer = new byte[PackageHeader.PACKAGE_LEN];
-                // A partial Receive is treated as a bad header rather than read again.
-                if (socketClient.Receive(packBuffer) != PackageHeader.PACKAGE_LEN)
+                // Read until the header is whole or the server closes; a cut-short header is an error.
+                int received = 0;
+                int count = -1;
+                while (received < PackageHeader.PACKAGE_LEN && count != 0)
+                {
+                    count = socketClient.Receive(packBuffer, received, PackageHeader.PACKAGE_LEN - received, SocketFlags.None);
+                    received += count;
+                }
+                if (received != PackageHeader.PACKAGE_LEN)
                 {
                     this.log.Error("接收包头有误");
                     throw new ApplicationException("接收包头有误");

@@ -34,13 +34,14 @@ namespace NetWork
         }
 
         /// <summary>
-        /// With several host addresses, the second entry is chosen; an empty list throws
-        /// IndexOutOfRangeException.
+        /// Of the host's IPv4 addresses, which the IPv4 socket can bind, the second is chosen when
+        /// there are several; none throws IndexOutOfRangeException.
         /// </summary>
         private static string GetIP()
         {
             IPHostEntry ipHost = new IPHostEntry();
             ipHost = Dns.GetHostEntry(Dns.GetHostName());
+            ipHost.AddressList = Array.FindAll(ipHost.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
             if (ipHost.AddressList.Length == 1)
             {
                 return ipHost.AddressList[0].ToString();
@@ -126,11 +127,11 @@ namespace NetWork
             {
                 if (this.socketServer != null)
                 {
-                    // Closing unblocks Accept with an exception, which the listen loop swallows
-                    // before seeing isListening false.
-                    this.socketServer.Close();
-
+                    // The flag is cleared first, so the exception with which closing unblocks
+                    // Accept ends the listen loop.
                     this.isListening = false;
+
+                    this.socketServer.Close();
                 }
             }
             catch (Exception e)
@@ -169,9 +170,12 @@ namespace NetWork
                             log.Error("处理请求失败！");
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-
+                        if (this.isListening)
+                        {
+                            this.log.Error("接收请求出错！" + e.Message);
+                        }
                     }
                 }
             }
@@ -188,9 +192,16 @@ namespace NetWork
                 System.Net.Sockets.Socket clientSocket = (System.Net.Sockets.Socket)s;
 
                 byte[] packBuffer = new byte[PackageHeader.PACKAGE_LEN];
-                // A single Receive may return fewer than 20 bytes even on a healthy stream; any
-                // short read is treated as an error and aborts this request.
-                if (clientSocket.Receive(packBuffer) != PackageHeader.PACKAGE_LEN)
+                // The header may arrive in several segments: read until it is whole or the peer
+                // closes; only a header cut short by the close is an error.
+                int received = 0;
+                int count = -1;
+                while (received < PackageHeader.PACKAGE_LEN && count != 0)
+                {
+                    count = clientSocket.Receive(packBuffer, received, PackageHeader.PACKAGE_LEN - received, SocketFlags.None);
+                    received += count;
+                }
+                if (received != PackageHeader.PACKAGE_LEN)
                 {
                     this.log.Error("接收包头有误");
                     throw new ApplicationException("接收包头有误");
@@ -213,8 +224,12 @@ namespace NetWork
             }
             catch (System.Exception exception)
             {
-                // The accepted socket is neither closed here nor on the success path.
                 this.log.Error("通信出错！" + exception.Message);
+            }
+            finally
+            {
+                // The request is handled, so its connection is closed.
+                ((System.Net.Sockets.Socket)s).Close();
             }
         }
 

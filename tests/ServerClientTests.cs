@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // Every test reads the library's log from the console, so they run one at a time.
@@ -77,6 +78,31 @@ namespace NetWork.Tests
         }
 
         [Fact]
+        public void serverReadsSplitHeaderThenCloses()
+        {
+            TcpServer server = new TcpServer("127.0.0.1", this.port);
+            server.run();
+            try
+            {
+                TcpClient client = new TcpClient("127.0.0.1", this.port);
+                byte[] header = PackageHeaderTests.header(20, SystemCmd.JOINGAMECmd, "127.0.0.9", "127.0.0.1");
+                client.SendMessge(header[..10]);
+                Thread.Sleep(200);
+                client.SendMessge(header[10..]);
+                this.waitForLog("收到127.0.0.9请求");
+
+                // The server closes the connection once the request is handled, so this read ends.
+                bool ended = Task.Run(client.ReceiveMessge).Wait(5000);
+                client.stopSocket();
+                Assert.True(ended);
+            }
+            finally
+            {
+                server.stopSocket();
+            }
+        }
+
+        [Fact]
         public void serverRefusesShortHeader()
         {
             TcpServer server = new TcpServer("127.0.0.1", this.port);
@@ -141,6 +167,12 @@ namespace NetWork.Tests
                 {
                     accepted.Send(PackageHeaderTests.header(20, SystemCmd.JOINGAMECmd, "127.0.0.7", "127.0.0.1"));
                     client.ReceiveMessge();
+
+                    byte[] split = PackageHeaderTests.header(20, SystemCmd.JOINGAMECmd, "127.0.0.8", "127.0.0.1");
+                    accepted.Send(split[..10]);
+                    Task rest = Task.Run(() => { Thread.Sleep(200); accepted.Send(split[10..]); });
+                    client.ReceiveMessge();
+                    rest.Wait();
                 }
                 client.stopSocket();
             }
@@ -149,7 +181,8 @@ namespace NetWork.Tests
                 peer.Stop();
             }
             this.waitForLog("收到127.0.0.7请求");
-            this.waitForLog("无通信协议");
+            this.waitForLog("收到127.0.0.8请求");
+            this.waitForLog("无通信协议", 2);
         }
     }
 }
