@@ -187,10 +187,9 @@ namespace NetWork
         /// <param name="s"></param>
         private void requestDisposal(Object s)
         {
+            System.Net.Sockets.Socket clientSocket = (System.Net.Sockets.Socket)s;
             try
             {
-                System.Net.Sockets.Socket clientSocket = (System.Net.Sockets.Socket)s;
-
                 byte[] packBuffer = new byte[PackageHeader.PACKAGE_LEN];
                 // The header may arrive in several segments: read until it is whole or the peer
                 // closes; only a header cut short by the close is an error.
@@ -229,7 +228,7 @@ namespace NetWork
             finally
             {
                 // The request is handled, so its connection is closed.
-                ((System.Net.Sockets.Socket)s).Close();
+                clientSocket.Close();
             }
         }
 
