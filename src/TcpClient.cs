@@ -24,8 +24,7 @@ namespace NetWork
 
         private static string GetIP()
         {
-            IPHostEntry ipHost = new IPHostEntry();
-            ipHost = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry ipHost = Dns.GetHostEntry(Dns.GetHostName());
             // Only IPv4 addresses, which the IPv4 socket can reach, as in the server.
             ipHost.AddressList = Array.FindAll(ipHost.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
             if (ipHost.AddressList.Length == 1)

@@ -39,8 +39,7 @@ namespace NetWork
         /// </summary>
         private static string GetIP()
         {
-            IPHostEntry ipHost = new IPHostEntry();
-            ipHost = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry ipHost = Dns.GetHostEntry(Dns.GetHostName());
             ipHost.AddressList = Array.FindAll(ipHost.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
             if (ipHost.AddressList.Length == 1)
             {
