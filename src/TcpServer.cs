@@ -163,8 +163,7 @@ namespace NetWork
                         Socket acceptSocket = this.socketServer.Accept();
                         string ip = ((System.Net.IPEndPoint)acceptSocket.RemoteEndPoint).Address.ToString();
                         this.log.Info("接收到请求" + ip);
-                        bool flag = System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(requestDisposal), acceptSocket);
-                        if (!flag)
+                        if (!System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(requestDisposal), acceptSocket))
                         {
                             log.Error("处理请求失败！");
                         }
