@@ -63,7 +63,7 @@ namespace NetWork.Tests
                 for (int i = 1; i <= 2; i++)
                 {
                     TcpClient client = new TcpClient("127.0.0.1", this.port);
-                    client.SendMessge(PackageHeaderTests.header(20, SystemCmd.JOINGAMECmd, "127.0.0." + (10 + i), "127.0.0.1"));
+                    client.SendMessge(PackageHeaderTests.header(PackageHeader.PACKAGE_LEN, SystemCmd.JOINGAMECmd, "127.0.0." + (10 + i), "127.0.0.1"));
                     this.waitForLog("无通信协议", i);
                     client.stopSocket();
                 }
@@ -85,7 +85,7 @@ namespace NetWork.Tests
             try
             {
                 TcpClient client = new TcpClient("127.0.0.1", this.port);
-                byte[] header = PackageHeaderTests.header(20, SystemCmd.JOINGAMECmd, "127.0.0.9", "127.0.0.1");
+                byte[] header = PackageHeaderTests.header(PackageHeader.PACKAGE_LEN, SystemCmd.JOINGAMECmd, "127.0.0.9", "127.0.0.1");
                 client.SendMessge(header[..10]);
                 Thread.Sleep(200);
                 client.SendMessge(header[10..]);
@@ -165,10 +165,10 @@ namespace NetWork.Tests
                 Assert.True(peer.Server.Poll(5000000, SelectMode.SelectRead));
                 using (Socket accepted = peer.AcceptSocket())
                 {
-                    accepted.Send(PackageHeaderTests.header(20, SystemCmd.JOINGAMECmd, "127.0.0.7", "127.0.0.1"));
+                    accepted.Send(PackageHeaderTests.header(PackageHeader.PACKAGE_LEN, SystemCmd.JOINGAMECmd, "127.0.0.7", "127.0.0.1"));
                     client.ReceiveMessge();
 
-                    byte[] split = PackageHeaderTests.header(20, SystemCmd.JOINGAMECmd, "127.0.0.8", "127.0.0.1");
+                    byte[] split = PackageHeaderTests.header(PackageHeader.PACKAGE_LEN, SystemCmd.JOINGAMECmd, "127.0.0.8", "127.0.0.1");
                     accepted.Send(split[..10]);
                     Task rest = Task.Run(() => { Thread.Sleep(200); accepted.Send(split[10..]); });
                     client.ReceiveMessge();
