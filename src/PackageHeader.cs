@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using Utility;
 
 namespace NetWork
@@ -67,6 +68,22 @@ namespace NetWork
 
             log.Info("收到" + this.sourceIp + "请求");
             log.Info("*****************************");
+        }
+
+        /// <summary>
+        /// The header may arrive in several segments: reads until the buffer holds PACKAGE_LEN
+        /// bytes or the peer closes, and returns how many bytes came; fewer means a cut-short header.
+        /// </summary>
+        internal static int receiveHeader(Socket socket, byte[] buffer)
+        {
+            int received = 0;
+            int count = -1;
+            while (received < PACKAGE_LEN && count != 0)
+            {
+                count = socket.Receive(buffer, received, PACKAGE_LEN - received, SocketFlags.None);
+                received += count;
+            }
+            return received;
         }
     }
 }

@@ -99,15 +99,7 @@ namespace NetWork
             try
             {
                 byte[] packBuffer = new byte[PackageHeader.PACKAGE_LEN];
-                // Read until the header is whole or the server closes; a cut-short header is an error.
-                int received = 0;
-                int count = -1;
-                while (received < PackageHeader.PACKAGE_LEN && count != 0)
-                {
-                    count = socketClient.Receive(packBuffer, received, PackageHeader.PACKAGE_LEN - received, SocketFlags.None);
-                    received += count;
-                }
-                if (received != PackageHeader.PACKAGE_LEN)
+                if (PackageHeader.receiveHeader(socketClient, packBuffer) != PackageHeader.PACKAGE_LEN)
                 {
                     this.log.Error("接收包头有误");
                     throw new ApplicationException("接收包头有误");

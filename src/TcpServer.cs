@@ -189,16 +189,7 @@ namespace NetWork
             try
             {
                 byte[] packBuffer = new byte[PackageHeader.PACKAGE_LEN];
-                // The header may arrive in several segments: read until it is whole or the peer
-                // closes; only a header cut short by the close is an error.
-                int received = 0;
-                int count = -1;
-                while (received < PackageHeader.PACKAGE_LEN && count != 0)
-                {
-                    count = clientSocket.Receive(packBuffer, received, PackageHeader.PACKAGE_LEN - received, SocketFlags.None);
-                    received += count;
-                }
-                if (received != PackageHeader.PACKAGE_LEN)
+                if (PackageHeader.receiveHeader(clientSocket, packBuffer) != PackageHeader.PACKAGE_LEN)
                 {
                     this.log.Error("接收包头有误");
                     throw new ApplicationException("接收包头有误");
